@@ -21,7 +21,7 @@ public partial class MainWindow : Window
     private static readonly string CLIENT_DIR = AppDomain.CurrentDomain.BaseDirectory;
     private static readonly string SETTINGS_FILE = Path.Combine(CLIENT_DIR, "settings.json");
     private static readonly string HASHES_FILE = Path.Combine(CLIENT_DIR, "local_hashes.json");
-    private const string SERVER_URL = "http://203.0.113.10:8888";
+    private static readonly string SERVER_URL = Environment.GetEnvironmentVariable("LANRELIO_SERVER_URL") ?? "http://203.0.113.10:8888";
 
     public MainWindow()
     {
