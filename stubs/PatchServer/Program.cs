@@ -29,8 +29,8 @@ app.MapGet("/api/client/files", () => new
 
 app.MapGet("/files/{**name}", (string name) =>
 {
-    var path = Path.Combine(clientDir, name);
-    return File.Exists(path) ? Results.File(path, "application/octet-stream") : Results.NotFound();
+    var path = Path.GetFullPath(Path.Combine(clientDir, name));
+    return path.StartsWith(Path.TrimEndingDirectorySeparator(clientDir) + Path.DirectorySeparatorChar) && File.Exists(path) ? Results.File(path, "application/octet-stream") : Results.NotFound();
 });
 
 app.Run();

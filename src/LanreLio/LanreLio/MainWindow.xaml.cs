@@ -137,13 +137,16 @@ public partial class MainWindow : Window
 
                 var data = await client.GetByteArrayAsync($"{SERVER_URL}{url}");
 
-                var filePath = Path.Combine(CLIENT_DIR, name);
+                var verify = $"sha256:{Convert.ToHexString(SHA256.HashData(data)).ToLower()}";
+                if (verify != hash)
+                    throw new InvalidDataException($"Hash mismatch: {displayName}");
+
+                var filePath = Path.GetFullPath(Path.Combine(CLIENT_DIR, name));
+                if (!filePath.StartsWith(CLIENT_DIR, StringComparison.OrdinalIgnoreCase))
+                    throw new InvalidDataException($"File outside the client folder: {name}");
                 Directory.CreateDirectory(Path.GetDirectoryName(filePath)!);
                 await File.WriteAllBytesAsync(filePath, data);
-
-                var verify = $"sha256:{Convert.ToHexString(SHA256.HashData(data)).ToLower()}";
-                if (verify == hash)
-                    localHashes[name] = hash;
+                localHashes[name] = hash;
             }
 
             SaveLocalHashes(localHashes);
