@@ -4,7 +4,7 @@ using System.Security.Cryptography;
 var builder = WebApplication.CreateBuilder(args);
 var app = builder.Build();
 
-var clientDir = Path.GetFullPath(app.Configuration["ClientDir"] ?? ".");
+var clientDir = Path.TrimEndingDirectorySeparator(Path.GetFullPath(app.Configuration["ClientDir"] ?? "."));
 
 app.MapGet("/api/server", () => new
 {
@@ -30,7 +30,7 @@ app.MapGet("/api/client/files", () => new
 app.MapGet("/files/{**name}", (string name) =>
 {
     var path = Path.GetFullPath(Path.Combine(clientDir, name));
-    return path.StartsWith(Path.TrimEndingDirectorySeparator(clientDir) + Path.DirectorySeparatorChar) && File.Exists(path) ? Results.File(path, "application/octet-stream") : Results.NotFound();
+    return path.StartsWith(clientDir + Path.DirectorySeparatorChar) && File.Exists(path) ? Results.File(path, "application/octet-stream") : Results.NotFound();
 });
 
 app.Run();
