@@ -137,8 +137,8 @@ public partial class MainWindow : Window
 
                 var data = await client.GetByteArrayAsync($"{SERVER_URL}{url}");
 
-                var verify = $"sha256:{Convert.ToHexString(SHA256.HashData(data)).ToLower()}";
-                if (verify != hash)
+                var downloadedHash = $"sha256:{Convert.ToHexString(SHA256.HashData(data)).ToLower()}";
+                if (downloadedHash != hash)
                     throw new InvalidDataException($"Hash mismatch: {displayName}");
 
                 var filePath = Path.GetFullPath(Path.Combine(CLIENT_DIR, name));
